@@ -12,7 +12,7 @@ public sealed class OakSessionProvider : ISessionProvider
     public string Name => "OakHost";
 
     /// <summary>
-    /// Never opens a session; every call fails at once with Unsupported.
+    /// Never opens a session; every call fails at once with NotSupported.
     /// </summary>
     public Task<SessionResult> TryConnectAsync(
         ConnectionTarget target,
@@ -20,12 +20,12 @@ public sealed class OakSessionProvider : ISessionProvider
         CancellationToken cancellationToken)
     {
         // Completes synchronously without touching target, credentials or the token, so
-        // cancellation is never observed; the session is null and the stage stays at protocol
-        // resolution.
+        // cancellation is never observed; the session is null and the stage stays at the
+        // transport.
         return Task.FromResult(new SessionResult(
-            ConnectOutcome.Fail(ConnectOutcomeKind.Unsupported, "OakHost protocol is not implemented yet"),
-            session: null,
-            stage: ConnectStage.ResolvingProtocol,
-            route: ScreenSharingRoute.LocalOakHostSession));
+            ConnectOutcome.Fail(ConnectOutcomeKind.NotSupported, "OakHost protocol is not implemented yet"),
+            Session: null,
+            Stage: ConnectStage.Transport,
+            Route: ScreenSharingRoute.SshTunnel));
     }
 }

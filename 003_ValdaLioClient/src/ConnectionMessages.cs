@@ -55,8 +55,8 @@ public static class ConnectionMessages
 	public static ConnectionMessage? Describe(
 		ConnectOutcome outcome,
 		ConnectionContext context,
-		ConnectStage stage = ConnectStage.Sharing,
-		ScreenSharingRoute route = ScreenSharingRoute.Detected)
+		ConnectStage stage = ConnectStage.Transport,
+		ScreenSharingRoute route = ScreenSharingRoute.SshTunnel)
 	{
 		// Success and Cancelled produce no message. Callers show CancelledStatus for cancellations
 		// instead.
@@ -86,54 +86,54 @@ public static class ConnectionMessages
 		SessionClosedEventArgs closed,
 		string host)
 	{
-		// UserClosed maps to null through the nullable tuple cast, which gives the whole switch a
+		// None maps to null through the nullable tuple cast, which gives the whole switch a
 		// nullable type. Any unlisted reason becomes ERR054 with detail.
 		var text = closed.Reason switch
 		{
-			DisconnectReason.UserClosed => ((string, string, string, bool)?)null,
-			DisconnectReason.ConnectionLost =>
+			DisconnectReason.None => ((string, string, string, bool)?)null,
+			DisconnectReason.RemoteClosed =>
 				("ERR042", "The Mac closed the Screen Sharing connection.",
 					"Reconnect to continue.", false),
-			DisconnectReason.TransportClosed =>
+			DisconnectReason.ConnectionLost =>
 				("ERR043", $"The connection to {host} was lost.",
 					"Check your network connection and reconnect.", true),
-			DisconnectReason.MalformedData =>
+			DisconnectReason.InvalidScreenData =>
 				("ERR044", "The Mac sent invalid or unsupported screen data, so ValdaLio " +
 					"closed the session.",
 					"Reconnect. If it happens again, report the problem.", true),
-			DisconnectReason.CaptureFailed =>
+			DisconnectReason.CaptureUnavailable =>
 				("ERR045", "The Mac could no longer capture its display.",
 					"Reconnect, or turn off the Enhanced Protocol (Settings → Enhanced " +
 					"Protocol → Off) before reconnecting.", false),
-			DisconnectReason.EncodingFailed =>
+			DisconnectReason.EncoderFailed =>
 				("ERR046", "The Mac could no longer encode the video stream.",
 					"Reconnect, or turn off the Enhanced Protocol (Settings → Enhanced " +
 					"Protocol → Off) before reconnecting.", false),
-			DisconnectReason.EncoderFailed =>
+			DisconnectReason.HardwareUnavailable =>
 				("ERR047", "The Mac could no longer use its video encoder.",
 					"Reconnect, or turn off the Enhanced Protocol (Settings → Enhanced " +
 					"Protocol → Off) before reconnecting.", false),
-			DisconnectReason.SettingsRejected =>
+			DisconnectReason.StreamConfigurationRejected =>
 				("ERR048", "The streaming helper could not apply the stream settings.",
 					"Reconnect with the default video settings (Settings → Enhanced Protocol " +
 					"→ Quality and bandwidth…).", false),
-			DisconnectReason.AuthenticationFailed =>
+			DisconnectReason.LoginRejected =>
 				("ERR049", "Screen Sharing no longer accepted the login.",
 					"Check the account's password and that it is allowed under Screen " +
 					"Sharing, then reconnect.", false),
-			DisconnectReason.ProtocolError =>
+			DisconnectReason.InvalidVideoData =>
 				("ERR050", "The video stream sent invalid data, so ValdaLio closed the " +
 					"session.",
 					"Reconnect, or turn off the Enhanced Protocol (Settings → Enhanced " +
 					"Protocol → Off) before reconnecting.", true),
-			DisconnectReason.StreamClosed =>
+			DisconnectReason.VideoStreamEnded =>
 				("ERR051", "The video stream ended unexpectedly.",
 					"Reconnect to continue.", true),
-			DisconnectReason.DecodeFailed =>
+			DisconnectReason.DecodingFailed =>
 				("ERR052", "Video decoding failed repeatedly.",
 					"Reconnect, or turn off the Enhanced Protocol (Settings → Enhanced " +
 					"Protocol → Off) before reconnecting.", true),
-			DisconnectReason.PresentationFailed =>
+			DisconnectReason.DisplayFailed =>
 				("ERR053", "ValdaLio could not display the video stream.",
 					"Reconnect, or turn off the Enhanced Protocol (Settings → Enhanced " +
 					"Protocol → Off) before reconnecting.", true),
@@ -156,7 +156,7 @@ public static class ConnectionMessages
 	/// the generic text.
 	/// </summary>
 	public static string CancelledStatus(ConnectOutcome outcome) =>
-		outcome.Reason == ConnectReason.InteractiveDowngradeRejected
+		outcome.Reason == ConnectReason.HostKeyDeclined
 			? "Not connected because this Mac was not trusted."
 			: "Connection cancelled.";
 
@@ -191,10 +191,10 @@ public static class ConnectionMessages
 		// to the kind-based mapping below.
 		switch (outcome.Reason)
 		{
-			case ConnectReason.DnsFailure:
+			case ConnectReason.HostNotFound:
 				return ("ERR001", $"The address {host} could not be found.",
 					"Check the host name, or try the Mac's IP address.", false);
-			case ConnectReason.NetworkFailure:
+			case ConnectReason.SshNegotiationFailed:
 				return ("ERR002", "Could not establish a secure connection with this server.",
 					"Please try again in a few minutes.", true);
 			// The 63-byte limit stated here is user-facing text only. This method does not enforce
@@ -207,34 +207,34 @@ public static class ConnectionMessages
 				return ("ERR004", "The password is too long for this connection.",
 					"Screen Sharing accepts passwords of up to 63 bytes. Check the password " +
 					"you entered.", false);
-			case ConnectReason.HostKeyMismatch:
+			case ConnectReason.HostKeyChanged:
 				return ("ERR005", $"The SSH identity of {host} has changed.",
 					"ValdaLio stopped the connection because this could be a different Mac " +
 					"or an intercepted connection. Verify the new fingerprint with the " +
 					"administrator before updating the saved identity.", false);
-			case ConnectReason.InteractiveHostKeyMismatch:
+			case ConnectReason.HostKeyChangedWhileConnecting:
 				return ("ERR006", "The Mac's SSH identity changed while connecting.",
 					"ValdaLio stopped before sending your login. Verify the Mac's identity " +
 					"and try again.", false);
-			case ConnectReason.KnownHostsUnavailable:
+			case ConnectReason.KnownHostsUnreadable:
 				return ("ERR109", "ValdaLio could not read its saved Mac identities, so it " +
 					"cannot safely verify this connection.",
 					"Check access to ValdaLio's saved identity file (known_hosts.json) or " +
 					"restore a valid copy, then try again.", false);
-			case ConnectReason.SshAuthenticationFailed:
+			case ConnectReason.UnlockRejected:
 				return ("ERR007", "The Mac did not accept this account for unlocking " +
 					"FileVault.",
 					"Check the username and password, and that the account is allowed to " +
 					"unlock this Mac.", true);
-			case ConnectReason.FileVaultLocked:
+			case ConnectReason.StillLocked:
 				return ("ERR008", "The Mac is still waiting for FileVault unlock.",
 					"Check that this account can unlock FileVault, or unlock the Mac using " +
 					"SSH or Web KVM and reconnect.", false);
-			case ConnectReason.FileVaultUnlockUnconfirmed:
+			case ConnectReason.NoAnswerAfterUnlock:
 				return ("ERR009", "The Mac has not responded after the unlock attempt.",
 					"Wait for startup to finish, then reconnect. If it remains unavailable, " +
 					"check its status using Web KVM.", false);
-			case ConnectReason.SshDisconnected:
+			case ConnectReason.SetupConnectionLost:
 				return ("ERR010", "The secure connection was lost.",
 					"Check the Mac's connection and try again.", true);
 			case ConnectReason.TunnelFailed:
@@ -242,11 +242,11 @@ public static class ConnectionMessages
 					"open Screen Sharing.",
 					"Try again. If the problem continues, check Screen Sharing and SSH port " +
 					"forwarding on the Mac.", true);
-			case ConnectReason.NotMac:
+			case ConnectReason.NotMacOS:
 				return ("ERR012", "This computer does not appear to run macOS.",
 					"ValdaLio can only turn on Screen Sharing on a Mac. Check the address.",
 					false);
-			case ConnectReason.RemoteManagementEnabled:
+			case ConnectReason.RemoteManagementOn:
 				return ("ERR013", "Remote Management is on.",
 					"To use Screen Sharing, turn off Remote Management and turn on Screen " +
 					"Sharing in System Settings → General → Sharing on the Mac.", false);
@@ -258,47 +258,47 @@ public static class ConnectionMessages
 					"account.",
 					$"{account} is not an administrator. Use an administrator account, " +
 					$"or turn on Screen Sharing using {WebKvm}.", false);
-			case ConnectReason.ScreenSharingStartFailed:
+			case ConnectReason.ScreenSharingDidNotStart:
 				return ("ERR015", "Screen Sharing did not start.",
 					$"Use {WebKvm} to turn it on in {Sharing}, then reconnect.", false);
-			case ConnectReason.ChildProcessFailed:
+			case ConnectReason.ScreenSharingUnavailable:
 				return ("ERR016", "Screen Sharing is unavailable.",
 					"The Screen Sharing service on the Mac might have crashed. Reboot the " +
 					"Mac or use FenvaRel Web KVM to investigate the system.", false);
-			case ConnectReason.DirectStreamUnavailable:
+			case ConnectReason.DestinationRejected:
 				return ("ERR017", "The Enhanced Protocol is not available for this " +
 					"destination.",
 					$"Screen Sharing at {endpoint} could not be reached directly either. " +
 					$"Make sure port {c.VncPort} is allowed in the FenvaRel firewall and that " +
 					$"Screen Sharing is turned on in {Sharing}.", false);
-			case ConnectReason.DirectStreamProbeFailed:
+			case ConnectReason.VerificationUnavailable:
 				return ("ERR018", "ValdaLio could not verify whether the Enhanced Protocol " +
 					"is available for this destination.",
 					$"Screen Sharing at {endpoint} could not be reached directly either. " +
 					$"Check your network connection and try again, or make sure port " +
 					$"{c.VncPort} is allowed in the FenvaRel firewall.", true);
-			case ConnectReason.Busy:
+			case ConnectReason.ConnectionClosed:
 				return ("ERR019", $"The connection to {host} closed before Screen Sharing " +
 					"finished connecting.",
 					"Try again. If it keeps happening, check Screen Sharing on the Mac or " +
 					"restart the Mac.", true);
-			case ConnectReason.NotRfb:
+			case ConnectReason.NotScreenSharing:
 				return ("ERR020", $"{endpoint} did not respond as a compatible Screen " +
 					"Sharing server.",
 					"Check the address and port.", false);
-			case ConnectReason.UnsupportedServerVersion:
+			case ConnectReason.UnsupportedVersion:
 				return ("ERR021", "This Screen Sharing server uses a protocol version " +
 					"ValdaLio does not support.",
 					"Check the address and port.", true);
-			case ConnectReason.ServerRejected:
+			case ConnectReason.RefusedBeforeLogin:
 				return ("ERR022", "The Screen Sharing server refused this connection before " +
 					"login.",
 					"Check its access settings and try again.", true);
-			case ConnectReason.AuthenticationMismatch:
+			case ConnectReason.NoAppleLogin:
 				return ("ERR023", "This server does not offer the Mac account login ValdaLio " +
 					"uses.",
 					"Check that you are connecting to the Mac's Screen Sharing service.", true);
-			case ConnectReason.VncProtocolError:
+			case ConnectReason.InvalidServerData:
 				return ("ERR024", "Screen Sharing sent invalid connection data, so ValdaLio " +
 					"stopped the connection.",
 					"Check the address and port. If they are correct, try again or report " +
@@ -314,64 +314,64 @@ public static class ConnectionMessages
 		// give viewer-stage failures the SSH or direct wording.
 		return outcome.Kind switch
 		{
-			ConnectOutcomeKind.AuthenticationFailed when stage == ConnectStage.TcpViewer =>
+			ConnectOutcomeKind.AuthFailed when stage == ConnectStage.ScreenSharing =>
 				("ERR026", "Screen Sharing did not accept this login.",
 					"Check the username and password, and that this account is allowed under " +
 					"Screen Sharing.", true),
-			ConnectOutcomeKind.AuthenticationFailed =>
+			ConnectOutcomeKind.AuthFailed =>
 				("ERR027", "Login failed.",
 					"Check the username and password, and that the account is allowed under " +
 					"Remote Login.", false),
-			ConnectOutcomeKind.ConnectionRefused when direct =>
+			ConnectOutcomeKind.Refused when direct =>
 				("ERR028", $"Screen Sharing at {endpoint} refused the connection.",
 					$"Make sure port {c.VncPort} is allowed in the FenvaRel firewall. On the " +
 					$"Mac, turn on Screen Sharing in {Sharing}. If it is already on, check " +
 					$"the address and port.", true),
-			ConnectOutcomeKind.ConnectionRefused =>
+			ConnectOutcomeKind.Refused =>
 				("ERR029", $"The secure connection to {host} was refused.",
 					$"Remote Login may be turned off, or the firewall may be blocking SSH. On " +
 					$"the Mac, check {Sharing} → Remote Login, and make sure the FenvaRel " +
 					$"firewall allows port {c.SshPort}.", true),
-			ConnectOutcomeKind.TimedOut when stage == ConnectStage.TcpViewer =>
+			ConnectOutcomeKind.Timeout when stage == ConnectStage.ScreenSharing =>
 				("ERR030", $"Connected to {host}, but Screen Sharing did not finish responding " +
 					"in time.",
 					"Try again. If it keeps happening, check Screen Sharing on the Mac or " +
 					"restart the Mac.", true),
-			ConnectOutcomeKind.TimedOut when direct =>
+			ConnectOutcomeKind.Timeout when direct =>
 				("ERR031", $"Could not connect to Screen Sharing at {endpoint} in time.",
 					$"Check that the Mac is reachable and that port {c.VncPort} is allowed in " +
 					$"the FenvaRel firewall, then try again.", true),
-			ConnectOutcomeKind.TimedOut =>
+			ConnectOutcomeKind.Timeout =>
 				("ERR032", $"{host} did not respond to the secure connection in time.",
 					"If the Mac is starting up, try again in a few minutes. Otherwise, check " +
 					"the IP address.", true),
-			ConnectOutcomeKind.TransportFailed when stage == ConnectStage.TcpViewer =>
+			ConnectOutcomeKind.Unreachable when stage == ConnectStage.ScreenSharing =>
 				("ERR033", $"The connection to {host} was interrupted while Screen Sharing " +
 					"was connecting.",
 					"Try again. If it keeps happening, check Screen Sharing on the Mac or " +
 					"restart the Mac.", true),
-			ConnectOutcomeKind.TransportFailed when direct =>
+			ConnectOutcomeKind.Unreachable when direct =>
 				("ERR034", $"Could not reach Screen Sharing at {endpoint}.",
 					"Check the address, port, and network connection.", true),
-			ConnectOutcomeKind.TransportFailed =>
+			ConnectOutcomeKind.Unreachable =>
 				("ERR035", $"Could not establish a secure connection to {host}.",
 					"Check the address and your network connection, then try again.", true),
-			ConnectOutcomeKind.ProtocolError =>
+			ConnectOutcomeKind.NotSupported =>
 				("ERR036", $"{endpoint} did not respond as a compatible Screen Sharing server.",
 					"Check the address and port.", true),
-			ConnectOutcomeKind.PreStreamTimedOut =>
+			ConnectOutcomeKind.ServiceNotRunning =>
 				("ERR037", "Screen Sharing is not responding.",
 					$"Use FenvaRel Web KVM to turn on Screen Sharing in {Sharing} on the " +
 					"Mac, then reconnect.", false),
-			ConnectOutcomeKind.FileVaultUnlockRequired =>
+			ConnectOutcomeKind.Locked =>
 				("ERR038", "The Mac is waiting for FileVault unlock.",
 					"Unlock it using SSH or Web KVM, or try again using an account allowed to " +
 					"unlock FileVault.", false),
-			ConnectOutcomeKind.HostKeyRejected =>
+			ConnectOutcomeKind.SecurityFailure =>
 				("ERR039", $"ValdaLio could not verify the identity of {host}, so it " +
 					"stopped the connection.",
 					"Verify the server's identity before trying again.", false),
-			ConnectOutcomeKind.StreamUnavailable =>
+			ConnectOutcomeKind.NotEligible =>
 				("ERR040", "The Enhanced Protocol is not available for this destination.",
 					$"Make sure port {c.VncPort} is allowed in the FenvaRel firewall and that " +
 					$"Screen Sharing is turned on in {Sharing}.", false),

@@ -48,8 +48,8 @@ public sealed class ConnectionOrchestrator
             return Succeeded(target, oakHostResult);
         // Only these failures mean OakHost is absent or unusable; any other outcome, such as
         // cancellation or bad credentials, returns without trying other routes.
-        if (oakHostResult.Outcome.Kind is not (ConnectOutcomeKind.NotFound or ConnectOutcomeKind.MissingKey
-            or ConnectOutcomeKind.Failed or ConnectOutcomeKind.CannotHandshake))
+        if (oakHostResult.Outcome.Kind is not (ConnectOutcomeKind.NotSupported or ConnectOutcomeKind.Unreachable
+            or ConnectOutcomeKind.Refused or ConnectOutcomeKind.Timeout))
             return oakHostResult;
 
         // The verifier runs only in this branch: it is the first step that uses the verification
@@ -97,8 +97,8 @@ public sealed class ConnectionOrchestrator
         // Only transport-stage failures of these kinds fall back; failures at later stages, such
         // as authentication, are returned unchanged.
         if (oakHostResult.Stage != ConnectStage.Transport ||
-            oakHostResult.Outcome.Kind is not (ConnectOutcomeKind.MissingKey
-            or ConnectOutcomeKind.Failed or ConnectOutcomeKind.CannotHandshake or ConnectOutcomeKind.Locked))
+            oakHostResult.Outcome.Kind is not (ConnectOutcomeKind.Unreachable
+            or ConnectOutcomeKind.Refused or ConnectOutcomeKind.Timeout or ConnectOutcomeKind.Locked))
             return oakHostResult;
 
         // An approved host whose tunnel failed at the transport stage falls back to a direct
@@ -135,7 +135,7 @@ public sealed class ConnectionOrchestrator
     /// <summary>The connection-outcome result for an explicit upstream or policy answer.</summary>
     public static ConnectOutcome NotEligible(DestinationVerdict verdict) =>
         ConnectOutcome.Fail(ConnectOutcomeKind.NotEligible,
-            verdict.IsRejected ? ConnectReason.DestinationRejected : ConnectReason.DestinationNoAnswer,
+            verdict.IsRejected ? ConnectReason.DestinationRejected : ConnectReason.VerificationUnavailable,
             verdict.Reason);
 
     private SessionResult Succeeded(ConnectionTarget target, SessionResult result)

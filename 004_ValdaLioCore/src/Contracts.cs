@@ -101,6 +101,7 @@ public enum ConnectionMilestone
 /// </summary>
 public enum DisconnectReason
 {
+    /// <summary><c>SessionClosedEventArgs.Error</c> is <see langword="null"/>: a clean end.</summary>
     None,
     RemoteClosed,
     ConnectionLost,
@@ -114,6 +115,7 @@ public enum DisconnectReason
     VideoStreamEnded,
     DecodingFailed,
     DisplayFailed,
+    /// <summary>Anything without a dedicated case above.</summary>
     Unexpected,
 }
 
@@ -177,6 +179,13 @@ public interface IConnectionDiagnostics
     /// </summary>
     void Record(ConnectionMilestone milestone, ConnectOutcome? outcome = null, Exception? error = null);
 }
+
+/// <summary>
+/// The verification service's answer for a destination: approved with the address the tunnel must
+/// reach, rejected with a reason, or neither when the service gave no answer.
+/// </summary>
+public sealed record DestinationVerdict(bool IsApproved, bool IsRejected, string? Reason = null,
+    System.Net.IPAddress? Address = null);
 
 public interface IDestinationVerifier
 {

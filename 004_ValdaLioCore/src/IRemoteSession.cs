@@ -13,30 +13,6 @@ public interface ITransportDiagnostics
 	string? Notice => null;
 }
 
-/// <summary>The cause of a session's end. The UI translates it into localized copy.</summary>
-public enum DisconnectReason
-{
-	/// <summary><c>SessionClosedEventArgs.Error</c> is <see langword="null"/>: a clean end.</summary>
-	None,
-
-	/// <summary>Anything without a dedicated case below.</summary>
-	Unexpected,
-
-	/// <summary>
-	/// Like every member except None, this only reaches Reason when the error is non-null.
-	/// SessionClosedEventArgs turns a null error into None whatever reason was passed.
-	/// </summary>
-	TunnelDisconnected,
-
-	TakenOver,
-
-	RelayFull,
-
-	VerificationFailed,
-
-	ConnectFailure,
-}
-
 /// <summary>Event payload for <see cref="IRemoteSession.Closed"/>.</summary>
 public sealed class SessionClosedEventArgs(string? error, DisconnectReason reason = DisconnectReason.Unexpected) : EventArgs
 {

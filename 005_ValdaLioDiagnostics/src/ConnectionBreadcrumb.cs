@@ -25,9 +25,9 @@ public sealed record ConnectionBreadcrumb(
         // Failed, any captured exception, an outcome other than Connected or Observe, or a
         // disconnect reason other than None marks the breadcrumb as error; everything else is
         // info.
-        var isError = Milestone == ConnectionMilestone.Failed
+        var isError = Milestone == ConnectionMilestone.UnexpectedFailure
             || ExceptionType is not null
-            || Outcome is not null and not ConnectOutcomeKind.Connected and not ConnectOutcomeKind.Observe
+            || Outcome is not null and not ConnectOutcomeKind.Success and not ConnectOutcomeKind.Cancelled
             || (DisconnectReason is not null and not ValdaLio.Core.DisconnectReason.None);
 
         var data = new Dictionary<string, string?>

@@ -17,7 +17,7 @@ public sealed class RfbSession : IRemoteSession, IAsyncDisposable
 
     private static readonly int[] SupportedEncodings =
         [ RfbEncodings.Zrle, RfbEncodings.CopyRect, RfbEncodings.Raw,
-          RfbEncodings.CursorPseudo, RfbEncodings.DesktopSizePseudo ];
+          RfbEncodings.Cursor, RfbEncodings.DesktopSize ];
 
     private readonly Stream _stream;
     private readonly RfbReader _reader;
@@ -281,7 +281,7 @@ public sealed class RfbSession : IRemoteSession, IAsyncDisposable
 
                     default:
                         throw new RfbProtocolException(
-                            $"Unknown server message type {type}", ConnectReason.ProtocolError);
+                            $"Unknown server message type {type}", ConnectReason.InvalidServerData);
                 }
             }
         }
@@ -321,18 +321,18 @@ public sealed class RfbSession : IRemoteSession, IAsyncDisposable
                     await ReadZrleAsync(rect, cancellationToken);
                     break;
 
-                case RfbEncodings.CursorPseudo:
+                case RfbEncodings.Cursor:
                     await ReadCursorAsync(rect, cancellationToken);
                     break;
 
-                case RfbEncodings.DesktopSizePseudo:
+                case RfbEncodings.DesktopSize:
                     // The new size must be between 1 and 16384 on each axis; anything else ends
                     // the session as a protocol error.
                     if (rect.Width is < 1 or > 16384 || rect.Height is < 1 or > 16384)
                     {
                         throw new RfbProtocolException(
                             $"Implausible desktop size {rect.Width}x{rect.Height}",
-                            ConnectReason.ProtocolError);
+                            ConnectReason.InvalidServerData);
                     }
                     _screen = new PixelRect(0, 0, rect.Width, rect.Height);
                     // The resize is queued rather than applied here so that bands and blocks
@@ -347,7 +347,7 @@ public sealed class RfbSession : IRemoteSession, IAsyncDisposable
                 default:
                     throw new RfbProtocolException(
                         $"Server sent encoding {encoding}, which was not requested",
-                        ConnectReason.ProtocolError);
+                        ConnectReason.InvalidServerData);
             }
 
             // The byte count covers the whole rectangle, header and encoding-specific data, as the
@@ -443,7 +443,7 @@ public sealed class RfbSession : IRemoteSession, IAsyncDisposable
         {
             throw new RfbProtocolException(
                 $"Implausible ZRLE length {length} for {rect.Width}x{rect.Height}",
-                ConnectReason.ProtocolError);
+                ConnectReason.InvalidServerData);
         }
 
         var buffer = ArrayPool<byte>.Shared.Rent((int)length);
@@ -473,7 +473,7 @@ public sealed class RfbSession : IRemoteSession, IAsyncDisposable
         if (rect.Width > 1024 || rect.Height > 1024)
         {
             throw new RfbProtocolException(
-                $"Implausible cursor size {rect.Width}x{rect.Height}", ConnectReason.ProtocolError);
+                $"Implausible cursor size {rect.Width}x{rect.Height}", ConnectReason.InvalidServerData);
         }
 
         // The size is capped at 1024x1024 above so this allocation stays bounded.
@@ -500,7 +500,7 @@ public sealed class RfbSession : IRemoteSession, IAsyncDisposable
         if (length > MaxClipboardLength)
         {
             throw new RfbProtocolException(
-                $"Implausible clipboard length {length}", ConnectReason.ProtocolError);
+                $"Implausible clipboard length {length}", ConnectReason.InvalidServerData);
         }
         await _reader.SkipAsync(length, cancellationToken);
     }
@@ -517,7 +517,7 @@ public sealed class RfbSession : IRemoteSession, IAsyncDisposable
             throw new RfbProtocolException(
                 $"{what} rectangle {rect.X},{rect.Y} {rect.Width}x{rect.Height} "
                 + $"is outside the {_screen.Width}x{_screen.Height} screen",
-                ConnectReason.ProtocolError);
+                ConnectReason.InvalidServerData);
         }
     }
 
@@ -545,11 +545,11 @@ public sealed class RfbSession : IRemoteSession, IAsyncDisposable
     /// </summary>
     private static DisconnectReason Classify(Exception? error) => error switch
     {
-        null or OperationCanceledException => DisconnectReason.Local,
-        RfbProtocolException or ArgumentException => DisconnectReason.ProtocolError,
+        null or OperationCanceledException => DisconnectReason.None,
+        RfbProtocolException or ArgumentException => DisconnectReason.InvalidScreenData,
         EndOfStreamException => DisconnectReason.RemoteClosed,
-        IOException or SocketException or ObjectDisposedException => DisconnectReason.Transport,
-        _ => DisconnectReason.Internal
+        IOException or SocketException or ObjectDisposedException => DisconnectReason.ConnectionLost,
+        _ => DisconnectReason.Unexpected
     };
 
     private static string Describe(Exception? error) => error switch

@@ -14,7 +14,7 @@ namespace ValdaLio.App;
 public partial class DowngradeDialog : Window
 {
     /// <summary>
-    /// Pinned set to null or SecurityLevel.None gets only the general warning. Any other value is
+    /// Pinned set to null or SecurityLevel.Plaintext gets only the general warning. Any other value is
     /// named in the warning as the level this host had before.
     /// </summary>
     public DowngradeDialog(DowngradeRequest request)
@@ -23,7 +23,7 @@ public partial class DowngradeDialog : Window
 
         // Name the right method. An encryption failure is about certificates, not about sign-in, and
         // "use another means of sign-in" would tell the user about a problem they don't have.
-        if (request.Failure.Kind == ConnectOutcomeKind.EncryptionFailure)
+        if (request.Failure.Kind == ConnectOutcomeKind.SecurityFailure)
         {
             // Caption and heading change together so the window title and the first line agree,
             // and the button is renamed to match.
@@ -42,7 +42,7 @@ public partial class DowngradeDialog : Window
         // securely there is nothing to compare with, so only the general warning is shown.
         ExplanationText.Text = request.Pinned switch
         {
-            null or SecurityLevel.None => "Without encryption, your screen and keystrokes can be read by others on the network. Only continue on a network you trust.",
+            null or SecurityLevel.Plaintext => "Without encryption, your screen and keystrokes can be read by others on the network. Only continue on a network you trust.",
             var previous => $"You connected to this Mac with {Describe(previous.Value)} before. Without encryption, your screen and keystrokes can be read by others on the network.",
         };
 
@@ -58,9 +58,9 @@ public partial class DowngradeDialog : Window
     }
 
     /// <summary>
-    /// Every level except Modern is described as SSH. None never reaches here because the switch
+    /// Every level except EndToEnd is described as SSH. Plaintext never reaches here because the switch
     /// handles it first.
     /// </summary>
     private static string Describe(SecurityLevel level) =>
-        level == SecurityLevel.Modern ? "end-to-end encryption" : "SSH encryption";
+        level == SecurityLevel.EndToEnd ? "end-to-end encryption" : "SSH encryption";
 }

@@ -8,6 +8,20 @@ public partial class VideoSettingsDialog : Window
 {
     public VideoStreamOptions Options { get; private set; }
 
+    /// <summary>Shows <paramref name="current"/>; they stay in <see cref="Options"/> until Apply.</summary>
+    public VideoSettingsDialog(VideoStreamOptions current)
+    {
+        InitializeComponent();
+        Options = current;
+        QualityBox.SelectedIndex = (int)current.Quality;
+        FrameRateBox.SelectedIndex = current.MaxFPS == 30 ? 0 : 1;
+        LimitBandwidthBox.IsChecked = current.BandwidthLimitMbps is not null;
+        BandwidthBox.Text = current.BandwidthLimitMbps?.ToString(System.Globalization.CultureInfo.CurrentCulture) ?? "";
+        BitrateModeBox.SelectedIndex = current.Adaptive ? 0 : 1;
+        FixedBitrateBox.Text = current.FixedBitrateMbps.ToString(System.Globalization.CultureInfo.CurrentCulture);
+        UpdateEnabled();
+    }
+
     private void Mode_Changed(object sender, RoutedEventArgs e) => UpdateEnabled();
 
     /// <summary>

@@ -47,12 +47,12 @@ public sealed record ConnectionBreadcrumb(
         // the breadcrumb shape Sentry expects.
         return new
         {
-            Timestamp,
-            Type = "default",
-            Category = "connection",
-            Message = Milestone.ToString(),
-            Level = isError ? "error" : "info",
-            Data = data.Where(pair => pair.Value is not null).ToDictionary(pair => pair.Key, pair => pair.Value!),
+            timestamp = Timestamp,
+            type = "default",
+            category = "connection",
+            message = Milestone.ToString(),
+            level = isError ? "error" : "info",
+            data = data.Where(pair => pair.Value is not null).ToDictionary(pair => pair.Key, pair => pair.Value!),
         };
     }
 }

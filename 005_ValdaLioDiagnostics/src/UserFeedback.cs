@@ -50,7 +50,7 @@ public sealed class UserFeedback(HttpClient http)
             level = "info",
             platform = "csharp",
             release = "ValdaLio@" + typeof(UserFeedback).Assembly.GetCustomAttribute<System.Reflection.AssemblyInformationalVersionAttribute>()?.InformationalVersion,
-            extra = new { feedback = fields },
+            contexts = new { feedback = fields },
             context = connectionHistory is { Length: > 0 } ? connectionHistory : null
         })));
         using SentryClient client = new(options);

@@ -21,7 +21,7 @@ public static class CursorDecoder
         {
             for (var x = 0; x < width; x++)
             {
-                var set = (mask[y * maskRow + x / 8] & (1 << (x % 8))) != 0;
+                var set = (mask[y * maskRow + x / 8] & (0x80 >> (x % 8))) != 0;
                 bgra[(y * width + x) * 4 + 3] = (byte)(set ? 255 : 0);
             }
         }

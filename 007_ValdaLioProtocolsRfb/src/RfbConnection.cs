@@ -90,7 +90,7 @@ public sealed class RfbConnection(Stream stream)
         user.CopyTo(plain, 0);
         plain[user.Length] = 0;
         password.CopyTo(plain, 64);
-        plain[64 + password.Length] = 1;
+        plain[64 + password.Length] = 0;
 
         using var aes = Aes.Create();
         aes.Key = MD5.HashData(ToBytes(secret, keyLength));

@@ -13,7 +13,7 @@ public sealed class ZrleDecoder : IDisposable
 
     /// <summary>Each rectangle's compressed block is placed here for the kept zlib stream to read.</summary>
     private readonly MemoryStream _input = new();
-    private ZLibStream _zlib;
+    private readonly ZLibStream _zlib;
     private byte[] _inflated = [];
 
     public ZrleDecoder() => _zlib = new ZLibStream(_input, CompressionMode.Decompress);
@@ -40,7 +40,7 @@ public sealed class ZrleDecoder : IDisposable
     {
         _input.SetLength(0);
         _input.Write(data.Span);
-        _input.Position = 0; _zlib = new ZLibStream(_input, CompressionMode.Decompress, true);
+        _input.Position = 0;
 
         // Up to one byte more than the bound is inflated, so data running past it shows; the
         // buffer grows only as far as the data needs.

@@ -64,7 +64,6 @@ public sealed class ScreenSharingServer : IAsyncDisposable
         _stop.Cancel();
         _listener.Stop();
         await _serving;
-        _stop.Dispose();
     }
 
     private async Task ServeAsync(CancellationToken cancel)

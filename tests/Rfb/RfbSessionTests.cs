@@ -46,6 +46,7 @@ public sealed class RfbSessionTests
     {
         var (session, server) = await StartAsync();
         await using var _ = session;
+        using var __ = server;
         Assert.Equal(
             "000000002018000100FF00FF00FF100800000000" + "02000005000000100000000100000000FFFFFF11FFFFFF21"
             + "03000000000000480009", Convert.ToHexString(await RfbPeer.ReadAsync(server, 54)));

@@ -22,7 +22,7 @@ public sealed record ConnectionBreadcrumb(
 {
     internal object ToSentry()
     {
-        // Failed, any captured exception, an outcome other than Connected or Observe, or a
+        // UnexpectedFailure, any captured exception, an outcome other than Success or Cancelled, or a
         // disconnect reason other than None marks the breadcrumb as error; everything else is
         // info.
         var isError = Milestone == ConnectionMilestone.UnexpectedFailure

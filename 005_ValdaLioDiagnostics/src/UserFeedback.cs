@@ -29,8 +29,8 @@ public sealed class UserFeedback(HttpClient http)
     public async Task SendAsync(string subject, string description, string email, StatisticsReport? statistics = null, CancellationToken cancellationToken = default, IReadOnlyList<ConnectionBreadcrumb>? breadcrumbs = null)
     {
         if (Validate(subject, description, email) is { } message) throw new ArgumentException(message);
-        // At most the 100 most recent breadcrumbs are kept; with a null list, or an empty one, no
-        // context is sent.
+        // At most the 100 most recent breadcrumbs are kept; with a null list, or an empty one, none
+        // are sent.
         var connectionHistory = breadcrumbs?.TakeLast(100).Select(crumb => (object)crumb.ToSentry()).ToArray();
         var transport = new FeedbackTransport(http, cancellationToken);
         var options = CrashReporting.CreateOptions()!;
@@ -51,7 +51,7 @@ public sealed class UserFeedback(HttpClient http)
             platform = "csharp",
             release = "ValdaLio@" + typeof(UserFeedback).Assembly.GetCustomAttribute<System.Reflection.AssemblyInformationalVersionAttribute>()?.InformationalVersion,
             contexts = new { feedback = fields },
-            context = connectionHistory is { Length: > 0 } ? connectionHistory : null
+            breadcrumbs = connectionHistory is { Length: > 0 } ? connectionHistory : null
         })));
         using SentryClient client = new(options);
         Scope scope = new(options);

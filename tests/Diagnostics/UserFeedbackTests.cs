@@ -19,14 +19,20 @@ public sealed class UserFeedbackTests
     {
         var handler = new Recorder(HttpStatusCode.OK);
         var statistics = new StatisticsReport(1, DateTimeOffset.UnixEpoch, DisconnectReason.ConnectionLost, []);
+        var breadcrumbs = new ConnectionBreadcrumbs();
+        breadcrumbs.BeginAttempt().Complete(new SessionResult(ConnectOutcome.Fail(ConnectOutcomeKind.Refused)), "ERR028");
 
-        await new UserFeedback(new HttpClient(handler)).SendAsync(" Frozen ", "It froze.", "alice@example.com", statistics);
+        await new UserFeedback(new HttpClient(handler)).SendAsync(" Frozen ", "It froze.", "alice@example.com", statistics,
+            breadcrumbs: breadcrumbs.Snapshot());
 
         Assert.Equal(HttpMethod.Post, handler.Request!.Method);
         Assert.Contains("Frozen\\n\\nIt froze.", handler.Body);
         Assert.Contains("alice@example.com", handler.Body);
         Assert.Contains("session-statistics.json", handler.Body);
         Assert.Contains("\"Reason\":2", handler.Body);
+        Assert.Contains("\"breadcrumbs\":[{", handler.Body);
+        Assert.Contains("\"message\":\"Completed\"", handler.Body);
+        Assert.Contains("\"support_code\":\"ERR028\"},\"category\":\"connection\"", handler.Body);
     }
 
     [Fact]

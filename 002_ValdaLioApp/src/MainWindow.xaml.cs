@@ -23,6 +23,7 @@ public partial class MainWindow : Window
     private readonly Updater _updater;
     private readonly RecentConnectionsStore _recents = RecentConnectionsStore.CreateDefault();
     private readonly ViewerSettingsStore _viewerSettings = ViewerSettingsStore.CreateDefault();
+    private readonly ErrorReportingConsentStore _consent = ErrorReportingConsentStore.CreateDefault();
     private CancellationTokenSource? _connecting;
     private IRemoteSession? _session;
     private WriteableBitmap? _bitmap;
@@ -38,6 +39,8 @@ public partial class MainWindow : Window
         _updater.Changed += (_, _) => RefreshUpdates();
         RefreshUpdates();
         RecentList.ItemsSource = _recents.Load();
+        // A choice never saved shows unchecked, as at the first start.
+        ErrorReportsItem.IsChecked = _consent.Load() == true;
     }
 
     /// <summary>Connects to a valdalio:// link, such as one given on the command line.</summary>
@@ -227,6 +230,8 @@ public partial class MainWindow : Window
             _ => PointerButtons.None,
         };
         _buttons = e.ButtonState == MouseButtonState.Pressed ? _buttons | button : _buttons & ~button;
+        // A click gives the screen the keyboard.
+        if (e.ButtonState == MouseButtonState.Pressed) ScreenImage.Focus();
         // Capture keeps a drag going outside the image until the last button is released.
         if (_buttons == PointerButtons.None) ScreenImage.ReleaseMouseCapture();
         else ScreenImage.CaptureMouse();
@@ -258,10 +263,18 @@ public partial class MainWindow : Window
 
     private void Window_ActiveChanged(object? sender, EventArgs e) => UpdateKeyHook();
 
-    /// <summary>The keyboard hook is installed only while a session has focus: the window active and a session open.</summary>
+    private void Screen_FocusChanged(object sender, KeyboardFocusChangedEventArgs e) => UpdateKeyHook();
+
+    /// <summary>Keys the hook forwards to the Mac are not acted on by the window as well.</summary>
+    private void Screen_Key(object sender, RoutedEventArgs e) => e.Handled = _keyHook is not null;
+
+    /// <summary>
+    /// The keyboard hook is installed only while a session has focus: the window active, a session open
+    /// and the keyboard on the remote screen.
+    /// </summary>
     private void UpdateKeyHook()
     {
-        if (IsActive && _session is not null)
+        if (IsActive && _session is not null && ScreenImage.IsKeyboardFocused)
         {
             _keyHook ??= WindowsKeyHook.Install(OnKey);
         }
@@ -304,6 +317,22 @@ public partial class MainWindow : Window
     private void Licenses_Click(object sender, RoutedEventArgs e) => new LicensesDialog { Owner = this }.ShowDialog();
 
     private void AutomaticUpdates_Click(object sender, RoutedEventArgs e) => _updater.SetEnabled(AutomaticUpdatesItem.IsChecked);
+
+    /// <summary>Saves the choice and applies it at once; a choice that can't be saved changes nothing.</summary>
+    private void ErrorReports_Click(object sender, RoutedEventArgs e)
+    {
+        try
+        {
+            _consent.Save(ErrorReportsItem.IsChecked);
+            CrashReporting.Apply(ErrorReportsItem.IsChecked);
+        }
+        catch (Exception exception) when (exception is IOException or UnauthorizedAccessException)
+        {
+            StatusText.Text = SupportErrors.Format("ERR063",
+                "ValdaLio couldn't save your error-report choice. Check that your Windows profile is writable and try again.");
+            ErrorReportsItem.IsChecked = _consent.Load() == true;
+        }
+    }
 
     private void CheckForUpdates_Click(object sender, RoutedEventArgs e) => _updater.CheckNow();
 

@@ -132,7 +132,7 @@ public static class CrashReporting
             platform = "csharp",
             level = (original.Level ?? SentryLevel.Error).ToString().ToLowerInvariant(),
             release = Release,
-            dist = EnvironmentName,
+            environment = EnvironmentName,
             breadcrumbs = crumbs is { Length: > 0 } ? crumbs : null,
             tags = component == "macos-backend"
                 ? new Dictionary<string, string> { ["component"] = "macos-backend" }

@@ -12,28 +12,28 @@ public static class EncodingProbe
     /// </summary>
     public static IReadOnlyList<int> Candidates { get; } =
     [
-        16,
-        7,
-        -260,
-        17,
-        15,
-        6,
-        8,
-        5,
-        2,
-        4,
-        21,
-        22,
-        50,
+        RfbEncodings.Zrle,
+        RfbEncodings.Tight,
+        RfbEncodings.TightPng,
+        RfbEncodings.Zywrle,
+        RfbEncodings.Trle,
+        RfbEncodings.Zlib,
+        RfbEncodings.ZlibHex,
+        RfbEncodings.Hextile,
+        RfbEncodings.Rre,
+        RfbEncodings.CoRre,
+        RfbEncodings.Jpeg,
+        RfbEncodings.Jrle,
+        RfbEncodings.OpenH264,
         1000,
         1001,
         1002,
         1011,
-        -308,
-        -313,
-        -312,
-        -1063131698,
-        -258,
+        RfbEncodings.ExtendedDesktopSize,
+        RfbEncodings.ContinuousUpdates,
+        RfbEncodings.Fence,
+        RfbEncodings.ExtendedClipboard,
+        RfbEncodings.QemuExtendedKeyEvent,
     ];
 
     /// <summary>
@@ -119,7 +119,7 @@ public static class EncodingProbe
             await stream.WriteAsync(ClientMessages.SetPixelFormat(PixelFormat.Bgrx32), token);
             // Raw is offered too so the server always has something it can send; seeing Raw
             // instead of the candidate is what marks not supported.
-            await stream.WriteAsync(ClientMessages.SetEncodings([encoding, 0]), token);
+            await stream.WriteAsync(ClientMessages.SetEncodings([encoding, RfbEncodings.Raw]), token);
             await stream.WriteAsync(ClientMessages.UpdateRequest(incremental: false, probe), token);
             await stream.FlushAsync(token);
 
@@ -130,12 +130,10 @@ public static class EncodingProbe
                 var type = await reader.ReadByteAsync(token);
                 switch (type)
                 {
-                    // Bell
-                    case 2:
+                    case RfbServerMessages.Bell:
                         continue;
 
-                    // FramebufferUpdate
-                    case 0:
+                    case RfbServerMessages.FramebufferUpdate:
                         await reader.SkipAsync(1, token);
                         var rectangles = await reader.ReadUInt16Async(token);
 
@@ -163,19 +161,18 @@ public static class EncodingProbe
                             switch (rectangleEncoding)
                             {
                                 // Raw, four bytes per pixel.
-                                case 0:
+                                case RfbEncodings.Raw:
                                     // The size assumes the Bgrx32 format set above, four bytes per
                                     // pixel. A 256 by 256 rectangle is 262,144 bytes.
                                     await reader.SkipAsync((long)width * height * 4, token);
                                     break;
 
-                                // Cursor
-                                case -239:
+                                case RfbEncodings.Cursor:
                                     await reader.SkipAsync(CursorDecoder.DataLength(width, height), token);
                                     break;
 
                                 // ExtendedDesktopSize: screen count, padding, sixteen bytes per screen.
-                                case -308:
+                                case RfbEncodings.ExtendedDesktopSize:
                                     var screens = await reader.ReadByteAsync(token);
                                     // Each screen takes sixteen bytes after three bytes of
                                     // padding, so two screens skip 35 bytes.
@@ -183,8 +180,8 @@ public static class EncodingProbe
                                     break;
 
                                 // No payload.
-                                case -223:
-                                case -258:
+                                case RfbEncodings.DesktopSize:
+                                case RfbEncodings.QemuExtendedKeyEvent:
                                     break;
 
                                 default:
@@ -199,8 +196,7 @@ public static class EncodingProbe
                         // candidate.
                         return new EncodingProbeResult(encoding, EncodingSupport.NotSupported);
 
-                    // SetColourMapEntries
-                    case 1:
+                    case RfbServerMessages.SetColorMap:
                         await reader.SkipAsync(3, token);
                         // Each colour map entry is three 16-bit values, six bytes in all; an entry
                         // count of 10 skips 60 bytes.
@@ -208,21 +204,21 @@ public static class EncodingProbe
                         continue;
 
                     // ServerCutText; a negative length marks the extended clipboard format.
-                    case 3:
+                    case RfbServerMessages.ServerCutText:
                         await reader.SkipAsync(3, token);
                         var length = await reader.ReadInt32Async(token);
                         // Only the extended clipboard candidate treats a negative length as its
                         // answer; for any other candidate the payload is skipped by its absolute
                         // size.
-                        if (length < 0 && encoding == -1063131698)
+                        if (length < 0 && encoding == RfbEncodings.ExtendedClipboard)
                             return new EncodingProbeResult(encoding, EncodingSupport.Supported);
                         await reader.SkipAsync(Math.Abs((long)length), token);
                         continue;
 
                     // These candidates are answered by a message of their own rather than by a
                     // rectangle, so seeing that message type is enough.
-                    case 150 when encoding == -313:
-                    case 248 when encoding == -312:
+                    case 150 when encoding == RfbEncodings.ContinuousUpdates:
+                    case 248 when encoding == RfbEncodings.Fence:
                         return new EncodingProbeResult(encoding, EncodingSupport.Supported);
 
                     default:

@@ -43,14 +43,14 @@ public sealed class ConnectionOrchestrator
         IProgress<string>? progress,
         CancellationToken cancellationToken)
     {
-        SessionResult oakHostResult = await oakHost.TryConnectAsync(target, credentials, cancellationToken);
-        if (oakHostResult.Session != null)
-            return Succeeded(target, oakHostResult);
+        SessionResult result = await oakHost.TryConnectAsync(target, credentials, cancellationToken);
+        if (result.Session != null)
+            return Succeeded(target, result);
         // Only these failures mean OakHost is absent or unusable; any other outcome, such as
         // cancellation or bad credentials, returns without trying other routes.
-        if (oakHostResult.Outcome.Kind is not (ConnectOutcomeKind.NotSupported or ConnectOutcomeKind.Unreachable
+        if (result.Outcome.Kind is not (ConnectOutcomeKind.NotSupported or ConnectOutcomeKind.Unreachable
             or ConnectOutcomeKind.Refused or ConnectOutcomeKind.Timeout))
-            return oakHostResult;
+            return result;
 
         // The verifier runs only in this branch: it is the first step that uses the verification
         // service, and only to answer whether the destination is approved.
@@ -72,12 +72,12 @@ public sealed class ConnectionOrchestrator
         target = target with { Address = verdict.Address };
 
         progress?.Report("Establishing secure connection…");
-        oakHostResult = await this.ssh.TryConnectAsync(target, credentials, cancellationToken);
-        if (oakHostResult.Outcome.Kind == ConnectOutcomeKind.Locked)
+        result = await this.ssh.TryConnectAsync(target, credentials, cancellationToken);
+        if (result.Outcome.Kind == ConnectOutcomeKind.Locked)
         {
             // Without a setup helper the locked result is returned as is.
             if (macSetup == null)
-                return oakHostResult;
+                return result;
             if (!await prompts.ConfirmUnlockAsync(target.Host, cancellationToken))
                 return new SessionResult(ConnectOutcome.Fail(ConnectOutcomeKind.Cancelled, "Not unlocked"),
                     null);
@@ -89,21 +89,21 @@ public sealed class ConnectionOrchestrator
 
             progress?.Report("Establishing secure connection…");
             // One retry only; a second Locked result falls through to the transport checks below.
-            oakHostResult = await this.ssh.TryConnectAsync(target, credentials, cancellationToken);
+            result = await this.ssh.TryConnectAsync(target, credentials, cancellationToken);
         }
 
-        if (oakHostResult.Session != null)
-            return Succeeded(target, oakHostResult);
+        if (result.Session != null)
+            return Succeeded(target, result);
         // Only transport-stage failures of these kinds fall back; failures at later stages, such
         // as authentication, are returned unchanged.
-        if (oakHostResult.Stage != ConnectStage.Transport ||
-            oakHostResult.Outcome.Kind is not (ConnectOutcomeKind.Unreachable
+        if (result.Stage != ConnectStage.Transport ||
+            result.Outcome.Kind is not (ConnectOutcomeKind.Unreachable
             or ConnectOutcomeKind.Refused or ConnectOutcomeKind.Timeout or ConnectOutcomeKind.Locked))
-            return oakHostResult;
+            return result;
 
         // An approved host whose tunnel failed at the transport stage falls back to a direct
         // connection to the originally requested target.
-        return await ConnectDirectAsync(requested, credentials, oakHostResult.Outcome, progress,
+        return await ConnectDirectAsync(requested, credentials, result.Outcome, progress,
             cancellationToken);
     }
 

@@ -124,7 +124,7 @@ public static class CrashReporting
         // types and frames.
         var crumbs = component == "macos-backend"
             ? null
-            : ConnectionBreadcrumbs.Default.Snapshot().Select(crumb => (object)crumb.ToSentry()).ToArray();
+            : ConnectionBreadcrumbs.Default.Snapshot().Select(crumb => crumb.ToSentry()).ToArray();
         var json = JsonSerializer.SerializeToElement(new
         {
             event_id = original.EventId.ToString(),
@@ -143,7 +143,7 @@ public static class CrashReporting
                 {
                     type = error.Type,
                     module = error.Module,
-                    value = component == "macos-backend" ? null : ValdaLio.Core.PasswordRedactor.Redact(error.Value),
+                    value = component == "macos-backend" ? null : PasswordRedactor.Redact(error.Value),
                     mechanism = new
                     {
                         type = "generic",

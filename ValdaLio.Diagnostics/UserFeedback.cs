@@ -29,11 +29,11 @@ public sealed class UserFeedback(HttpClient http)
     public async Task SendAsync(string subject, string description, string email, StatisticsReport? statistics = null, CancellationToken cancellationToken = default, IReadOnlyList<ConnectionBreadcrumb>? breadcrumbs = null)
     {
         if (Validate(subject, description, email) is { } message) throw new ArgumentException(message);
-        // At most the 100 most recent breadcrumbs are kept; with a null list, or an empty one, none
+        // At most the Capacity (100) most recent breadcrumbs are kept; with a null list, or an empty one, none
         // are sent.
-        var connectionHistory = breadcrumbs?.TakeLast(100).Select(crumb => (object)crumb.ToSentry()).ToArray();
+        var connectionHistory = breadcrumbs?.TakeLast(ConnectionBreadcrumbs.Capacity).Select(crumb => crumb.ToSentry()).ToArray();
         var transport = new FeedbackTransport(http, cancellationToken);
-        var options = CrashReporting.CreateOptions()!;
+        var options = CrashReporting.CreateOptions();
         // A dedicated transport posts the feedback to the project's ingest, which keeps the real
         // delivery outcome observable.
         options.Transport = transport;
@@ -49,7 +49,7 @@ public sealed class UserFeedback(HttpClient http)
             type = "feedback",
             level = "info",
             platform = "csharp",
-            release = "ValdaLio@" + typeof(UserFeedback).Assembly.GetCustomAttribute<System.Reflection.AssemblyInformationalVersionAttribute>()?.InformationalVersion,
+            release = "ValdaLio@" + typeof(UserFeedback).Assembly.GetCustomAttribute<AssemblyInformationalVersionAttribute>()?.InformationalVersion,
             contexts = new { feedback = fields },
             breadcrumbs = connectionHistory is { Length: > 0 } ? connectionHistory : null
         })));
@@ -88,9 +88,9 @@ public sealed class UserFeedback(HttpClient http)
                 using (var buffer = new MemoryStream())
                 {
                     await envelope.SerializeAsync(buffer, logger: null, cancellationToken).ConfigureAwait(false);
-                    using var header = new ByteArrayContent(buffer.ToArray());
-                    header.Headers.ContentType = new MediaTypeHeaderValue("application/x-sentry-envelope");
-                    using var request = new HttpRequestMessage(HttpMethod.Post, Endpoint) { Content = header };
+                    using var content = new ByteArrayContent(buffer.ToArray());
+                    content.Headers.ContentType = new MediaTypeHeaderValue("application/x-sentry-envelope");
+                    using var request = new HttpRequestMessage(HttpMethod.Post, Endpoint) { Content = content };
                     // The public key is the user-info part of the DSN-style URI, so the auth
                     // header carries only the key before the "@", not the host or project path.
                     request.Headers.TryAddWithoutValidation("X-Sentry-Auth", "Sentry sentry_version=7, sentry_key=" + new Uri("https://your-public-key@your-org.ingest.de.sentry.io/your-project-id").UserInfo);

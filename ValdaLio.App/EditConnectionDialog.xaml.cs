@@ -1,4 +1,5 @@
 using System.Windows;
+using ValdaLio.Client;
 using ValdaLio.Core;
 
 namespace ValdaLio.App;
@@ -36,8 +37,7 @@ public partial class EditConnectionDialog : Window
         // time. The fields keep their text so it can be corrected.
         if (!HostAddress.TryParse(AddressBox.Text, out HostAddress? parsed))
         {
-            ShowError(SupportErrors.Format("ERR055",
-                "Enter an IP address or host name, optionally followed by :port. Use [IPv6]:port for an IPv6 address with a port."));
+            ShowError(SupportErrors.Format("ERR055", HostAddress.FormatHint));
             AddressBox.Focus();
             return;
         }
@@ -45,8 +45,7 @@ public partial class EditConnectionDialog : Window
         // UserName is trimmed, so a whitespace-only entry counts as empty.
         if (UserName.Length == 0)
         {
-            ShowError(SupportErrors.Format("ERR056",
-                "Enter the username of an account on the Mac."));
+            ShowError(SupportErrors.Format("ERR056", ConnectionMessages.EmptyUserName));
             UserNameBox.Focus();
             return;
         }

@@ -66,8 +66,7 @@ public partial class LoginDialog : Window
         {
             // The same code and wording as in EditConnectionDialog, so both windows report a
             // missing username identically.
-            ErrorText.Text = SupportErrors.Format("ERR056",
-                "Enter the username of an account on the Mac.");
+            ErrorText.Text = SupportErrors.Format("ERR056", ConnectionMessages.EmptyUserName);
             ErrorText.Visibility = Visibility.Visible;
             // Advice left over from an earlier failed attempt is hidden so it doesn't sit under an
             // unrelated message.

@@ -184,7 +184,7 @@ public static class ConnectionMessages
 		// The endpoint always uses the VNC port, even when the failure was on SSH. The SSH-refused
 		// text uses SshPort separately.
 		var endpoint = $"{c.Host}:{c.VncPort}";
-		// Only the Direct route selects the direct-to-port wording. Detected and every other route
+		// Only the Direct route selects the direct-to-port wording. SshTunnel and any other route
 		// are treated as going through SSH.
 		var direct = route == ScreenSharingRoute.Direct;
 		// Returns from inside the switch for every handled reason. Any other reason falls through
@@ -309,7 +309,7 @@ public static class ConnectionMessages
 					"If the Mac uses a virtual display, try restarting the Mac.", true);
 		}
 		// Reached only when the reason matched no case above, so a specific reason always wins
-		// over the outcome kind. Guard order matters here. For each kind, the TcpViewer stage is
+		// over the outcome kind. Guard order matters here. For each kind, the ScreenSharing stage is
 		// checked before the direct route, and both come before the SSH fallback. Reordering would
 		// give viewer-stage failures the SSH or direct wording.
 		return outcome.Kind switch
@@ -384,7 +384,7 @@ public static class ConnectionMessages
 	{
 		// Redacts before trimming and before the empty check. Null or whitespace-only input, or
 		// input that redaction empties, yields null, so no empty detail line is shown.
-		detail = Core.PasswordRedactor.Redact(detail)?.Trim();
+		detail = PasswordRedactor.Redact(detail)?.Trim();
 		if (string.IsNullOrEmpty(detail))
 			return null;
 

@@ -29,5 +29,5 @@ public sealed class ScreenSharingConnection(string host, int port, ScreenSharing
 	}
 }
 
-/// <summary>The result of <see cref="ScreenSharingClient.ConnectAsync"/>.</summary>
+/// <summary>The result of <see cref="IScreenSharingTransport.OpenTunnelAsync"/>.</summary>
 public sealed record ScreenSharingResult(ConnectOutcome Outcome, ScreenSharingConnection? Connection = null);

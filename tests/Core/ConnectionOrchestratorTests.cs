@@ -9,7 +9,7 @@ public sealed class ConnectionOrchestratorTests : IDisposable
 {
     private readonly string _dir = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"));
     private readonly PinStore _pins;
-    private readonly Doubles _d = new();
+    private readonly Doubles _doubles = new();
     private static readonly ConnectionTarget Target = new("mac.local");
     private static readonly Credentials Login = new("alice", "orchestrator-pw");
 
@@ -21,24 +21,25 @@ public sealed class ConnectionOrchestratorTests : IDisposable
     }
 
     private Task<SessionResult> Connect(IMacSetup? setup = null, IConnectionDiagnostics? diagnostics = null) =>
-        new ConnectionOrchestrator(new OakSessionProvider(), _d, _d.Ssh, _d.Direct, _pins, _d, setup, diagnostics)
+        new ConnectionOrchestrator(new OakSessionProvider(), _doubles, _doubles.Ssh, _doubles.Direct, _pins, _doubles,
+                setup, diagnostics)
             .ConnectAsync(Target, Login, null, CancellationToken.None);
 
     [Fact]
     public async Task RejectedDestinationAsksDowngradeAndDeclinedIsCancelled()
     {
-        _d.Verdict = new DestinationVerdict(false, true, "blocked");
+        _doubles.Verdict = new DestinationVerdict(false, true, "blocked");
         var breadcrumbs = new ConnectionBreadcrumbs();
 
         var result = await Connect(diagnostics: breadcrumbs.BeginAttempt());
 
         Assert.Equal(ConnectOutcomeKind.Cancelled, result.Outcome.Kind);
-        Assert.Equal(["mac.local"], _d.Verified);
-        var asked = Assert.Single(_d.Downgrades);
+        Assert.Equal(["mac.local"], _doubles.Verified);
+        var asked = Assert.Single(_doubles.Downgrades);
         Assert.Equal(new DowngradeRequest("mac.local", null,
             ConnectOutcome.Fail(ConnectOutcomeKind.NotEligible, ConnectReason.DestinationRejected, "blocked")), asked);
-        Assert.Empty(_d.Ssh.Targets);
-        Assert.Empty(_d.Direct.Targets);
+        Assert.Empty(_doubles.Ssh.Targets);
+        Assert.Empty(_doubles.Direct.Targets);
         var crumbs = breadcrumbs.Snapshot();
         Assert.Equal([ConnectionMilestone.Started, ConnectionMilestone.DestinationVerification,
             ConnectionMilestone.DestinationVerification], crumbs.Select(c => c.Milestone));
@@ -49,30 +50,30 @@ public sealed class ConnectionOrchestratorTests : IDisposable
     [Fact]
     public async Task AcceptedDowngradeConnectsDirectAndRaisesPin()
     {
-        _d.Verdict = new DestinationVerdict(false, false);
-        _d.Accept = true;
-        _d.Direct.Results.Enqueue(new SessionResult(ConnectOutcome.Success(), new FakeSession(SecurityLevel.Plaintext)));
+        _doubles.Verdict = new DestinationVerdict(false, false);
+        _doubles.Accept = true;
+        _doubles.Direct.Results.Enqueue(new SessionResult(ConnectOutcome.Success(), new FakeSession(SecurityLevel.Plaintext)));
 
         var result = await Connect();
 
         Assert.Equal(ScreenSharingRoute.Direct, result.Route);
         Assert.NotNull(result.Session);
-        Assert.Equal(ConnectReason.VerificationUnavailable, Assert.Single(_d.Downgrades).Failure.Reason);
-        Assert.Equal(Target, Assert.Single(_d.Direct.Targets));
+        Assert.Equal(ConnectReason.VerificationUnavailable, Assert.Single(_doubles.Downgrades).Failure.Reason);
+        Assert.Equal(Target, Assert.Single(_doubles.Direct.Targets));
         Assert.Equal(SecurityLevel.Plaintext, _pins.Get("MAC.local"));
     }
 
     [Fact]
     public async Task ApprovedDestinationTunnelsToVerdictAddress()
     {
-        _d.Verdict = new DestinationVerdict(true, false, Address: IPAddress.Parse("127.0.0.2"));
-        _d.Ssh.Results.Enqueue(new SessionResult(ConnectOutcome.Success(), new FakeSession(SecurityLevel.EndToEnd)));
+        _doubles.Verdict = new DestinationVerdict(true, false, Address: IPAddress.Parse("127.0.0.2"));
+        _doubles.Ssh.Results.Enqueue(new SessionResult(ConnectOutcome.Success(), new FakeSession(SecurityLevel.EndToEnd)));
 
         var result = await Connect();
 
         Assert.NotNull(result.Session);
-        Assert.Equal(Target with { Address = IPAddress.Parse("127.0.0.2") }, Assert.Single(_d.Ssh.Targets));
-        Assert.Empty(_d.Downgrades);
+        Assert.Equal(Target with { Address = IPAddress.Parse("127.0.0.2") }, Assert.Single(_doubles.Ssh.Targets));
+        Assert.Empty(_doubles.Downgrades);
         Assert.Equal(SecurityLevel.EndToEnd, _pins.Get("mac.local"));
     }
 
@@ -83,24 +84,24 @@ public sealed class ConnectionOrchestratorTests : IDisposable
     public async Task TunnelFailureFallsBackToRequestedTargetOnlyAtTransport(
         ConnectStage stage, ConnectOutcomeKind kind, bool fallsBack)
     {
-        _d.Verdict = new DestinationVerdict(true, false, Address: IPAddress.Loopback);
-        _d.Accept = true;
+        _doubles.Verdict = new DestinationVerdict(true, false, Address: IPAddress.Loopback);
+        _doubles.Accept = true;
         var failure = new SessionResult(ConnectOutcome.Fail(kind), null, stage);
-        _d.Ssh.Results.Enqueue(failure);
-        _d.Direct.Results.Enqueue(new SessionResult(ConnectOutcome.Fail(ConnectOutcomeKind.Refused)));
+        _doubles.Ssh.Results.Enqueue(failure);
+        _doubles.Direct.Results.Enqueue(new SessionResult(ConnectOutcome.Fail(ConnectOutcomeKind.Refused)));
 
         var result = await Connect();
 
         if (fallsBack)
         {
-            Assert.Equal(Target, Assert.Single(_d.Direct.Targets));
-            Assert.Equal(kind, Assert.Single(_d.Downgrades).Failure.Kind);
+            Assert.Equal(Target, Assert.Single(_doubles.Direct.Targets));
+            Assert.Equal(kind, Assert.Single(_doubles.Downgrades).Failure.Kind);
             Assert.Equal(ScreenSharingRoute.Direct, result.Route);
         }
         else
         {
             Assert.Same(failure, result);
-            Assert.Empty(_d.Downgrades);
+            Assert.Empty(_doubles.Downgrades);
         }
     }
 
@@ -109,27 +110,27 @@ public sealed class ConnectionOrchestratorTests : IDisposable
     [InlineData(true)]
     public async Task LockedUnlocksAndRetriesOnceOnlyWithSetup(bool withSetup)
     {
-        _d.Verdict = new DestinationVerdict(true, false);
-        _d.Ssh.Results.Enqueue(new SessionResult(ConnectOutcome.Fail(ConnectOutcomeKind.Locked)));
-        _d.Ssh.Results.Enqueue(new SessionResult(ConnectOutcome.Success(), new FakeSession(SecurityLevel.SshTunnel)));
+        _doubles.Verdict = new DestinationVerdict(true, false);
+        _doubles.Ssh.Results.Enqueue(new SessionResult(ConnectOutcome.Fail(ConnectOutcomeKind.Locked)));
+        _doubles.Ssh.Results.Enqueue(new SessionResult(ConnectOutcome.Success(), new FakeSession(SecurityLevel.SshTunnel)));
 
-        var result = await Connect(withSetup ? _d : null);
+        var result = await Connect(withSetup ? _doubles : null);
 
         Assert.Equal(withSetup ? ConnectOutcomeKind.Success : ConnectOutcomeKind.Locked, result.Outcome.Kind);
-        Assert.Equal(withSetup ? 2 : 1, _d.Ssh.Targets.Count);
-        Assert.Equal(withSetup ? 1 : 0, _d.Unlocks);
+        Assert.Equal(withSetup ? 2 : 1, _doubles.Ssh.Targets.Count);
+        Assert.Equal(withSetup ? 1 : 0, _doubles.Unlocks);
     }
 
     [Fact]
     public async Task PlaintextPinSkipsDowngradeQuestion()
     {
         _pins.Raise("mac.local", SecurityLevel.Plaintext);
-        _d.Verdict = new DestinationVerdict(false, true);
-        _d.Direct.Results.Enqueue(new SessionResult(ConnectOutcome.Fail(ConnectOutcomeKind.Refused)));
+        _doubles.Verdict = new DestinationVerdict(false, true);
+        _doubles.Direct.Results.Enqueue(new SessionResult(ConnectOutcome.Fail(ConnectOutcomeKind.Refused)));
 
         var result = await Connect();
 
-        Assert.Empty(_d.Downgrades);
+        Assert.Empty(_doubles.Downgrades);
         Assert.Equal((ConnectOutcomeKind.Refused, ScreenSharingRoute.Direct), (result.Outcome.Kind, result.Route));
     }
 

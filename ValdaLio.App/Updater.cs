@@ -29,7 +29,7 @@ internal sealed class Updater : IDisposable
     public Updater()
     {
         _enabled = _settings.Load();
-        string feed = Environment.GetEnvironmentVariable("VALDALIO_UPDATE_FEED");
+        string? feed = Environment.GetEnvironmentVariable("VALDALIO_UPDATE_FEED");
         // An empty or unset environment value falls back to the built-in feed, so only a non-empty
         // override redirects updates.
         string source = feed is { Length: > 0 } ? feed : ReleaseFeed;

@@ -41,9 +41,9 @@ public sealed record ConnectionLink(HostAddress Address, string? UserName)
         // ambiguous, so it is refused.
         if (!remainder.StartsWith('[') && remainder.Count(c => c == ':') > 1) return false;
 
-        if (!HostAddress.TryParse(remainder, out HostAddress address)) return false;
+        if (!HostAddress.TryParse(remainder, out HostAddress? address)) return false;
         // An empty decoded user name is stored as null, same as a link with no user part.
-        link = new ConnectionLink(address, string.IsNullOrEmpty(userName) ? null : userName);
+        link = new ConnectionLink(address!, string.IsNullOrEmpty(userName) ? null : userName);
         return true;
     }
 

@@ -23,7 +23,7 @@ public sealed class RfbSession : IRemoteSession, IAsyncDisposable
     private readonly RfbReader _reader;
     private readonly IDisposable? _transport;
     private readonly IRemoteCursorSource? _cursorSource;
-    private CursorShape _rfbCursor;
+    private CursorShape? _rfbCursor;
     private readonly Channel<byte[]> _outgoing =
         Channel.CreateUnbounded<byte[]>(
             new UnboundedChannelOptions { SingleReader = true });
@@ -84,7 +84,7 @@ public sealed class RfbSession : IRemoteSession, IAsyncDisposable
     public string DesktopName { get; }
     public string ServerDescription { get; }
     public Framebuffer Framebuffer { get; }
-    public CursorShape Cursor => _cursorSource?.Cursor ?? _rfbCursor;
+    public CursorShape? Cursor => _cursorSource?.Cursor ?? _rfbCursor;
     public bool HasReliableCursor => _cursorSource != null;
 
     private void OnCursorChanged(object? sender, EventArgs e)

@@ -79,7 +79,7 @@ public sealed class RfbSessionTests
         Assert.Equal("111213 111213 212223 212223 313233 212223 212223 313233",
             Pixels(fb, (0, 4), (43, 8), (44, 8), (63, 8), (64, 4), (65, 4), (70, 8), (71, 8)));
 
-        var cursor = session.Cursor;
+        var cursor = session.Cursor!;
         Assert.Equal((2, 2, 1, 0), (cursor.Width, cursor.Height, cursor.HotspotX, cursor.HotspotY));
         Assert.Equal("111213FF2122230031323300111213FF", Convert.ToHexString(cursor.Bgra));
 
